@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace SoftUpgrade_SupplyPlatform
+{
+    public partial class App : Application
+    {
+    }
+}
