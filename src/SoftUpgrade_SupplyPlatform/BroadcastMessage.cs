@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Linq;
 using System.Text;
 using System.Net;
@@ -57,7 +58,7 @@ namespace SoftUpgrade_SupplyPlatform
                     if (this.localPort != localPort || this.remotePort != remotePort)
                     {
                         sockSend = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                        iep1 = new IPEndPoint(IPAddress.Broadcast, remotePort);
+                        iep1 = new IPEndPoint(IPAddress.Parse(ConfigurationManager.AppSettings["BroadcastIP"]), remotePort);
                         EndPoint ep = new IPEndPoint(IPAddress.Parse(ip), localPort);
                         sockSend.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                         sockSend.Bind(ep);
@@ -187,6 +188,7 @@ namespace SoftUpgrade_SupplyPlatform
                 {
                     sockSend.Close();
                     sockSend = null;
+                    localPort = 0;//下次搜索重新创建发送socket
                 }
                 if (sockRev != null)
                 {

@@ -67,6 +67,7 @@ namespace SoftUpgrade_SupplyPlatform
         #region 消息接收
 
         private int revCmd = -1;
+        private byte[] revQueryBuf = null;//接收线程收到的查询回复
 
         /// <summary>
         /// Udp 消息返回值
@@ -141,6 +142,8 @@ namespace SoftUpgrade_SupplyPlatform
                 try
                 {
                     int recLen = RecvSocketData(recievedBuf, ref senderRemote);
+                    if (recLen == 18)
+                        revQueryBuf = recievedBuf.Take(recLen).ToArray();
                     if (recLen != -1 && recLen == 11)
                     {
                         //1.判断数据格式正确性
@@ -547,6 +550,7 @@ namespace SoftUpgrade_SupplyPlatform
         {
             Task.Factory.StartNew(() =>
             {
+                revCmd = -1;
                 ChangeParam(changeTypeArray, type, retain1, retain2);
 
                 for (int attempts = 0; attempts < 3; attempts++)
@@ -641,11 +645,11 @@ namespace SoftUpgrade_SupplyPlatform
         {
             IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
             EndPoint senderRemote = (EndPoint)sender;
-            byte[] recievedBuf = new byte[2048];
+            byte[] recievedBuf = Interlocked.Exchange(ref revQueryBuf, null) ?? new byte[2048];//回复由接收线程收下
             int ret = -1;
             try
             {
-                int recLen = RecvSocketData(recievedBuf, ref senderRemote);
+                int recLen = recievedBuf.Length;
                 if (recLen != -1)
                 {
                     byte[] retainArr = new byte[9];
