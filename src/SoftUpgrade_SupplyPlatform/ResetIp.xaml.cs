@@ -42,9 +42,9 @@ namespace SoftUpgrade_SupplyPlatform
         /// </summary>
         /// <param name="state">状态</param>
         /// <param name="obj">控件对象</param>
-        private void ChangeControlState(bool state, object obj)
+        internal static void ChangeControlState(bool state, object obj)
         {
-            this.Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 string stateStr = string.Empty;
                 SolidColorBrush sbackcorlor = null;
@@ -118,7 +118,7 @@ namespace SoftUpgrade_SupplyPlatform
                 MessageBox.Show(string.Format("输入的信息有误..."));
         }
 
-        private bool CheckIp(string ipStr)
+        internal static bool CheckIp(string ipStr)
         {
             if (IPAddress.TryParse(ipStr, out IPAddress addr))
             {
@@ -130,7 +130,7 @@ namespace SoftUpgrade_SupplyPlatform
             }
         }
 
-        private bool CheckIsDigit(string data)
+        internal static bool CheckIsDigit(string data)
         {
             try
             {
@@ -143,7 +143,7 @@ namespace SoftUpgrade_SupplyPlatform
             return true;
         }
 
-        private bool CheckMac(string mac)
+        internal static bool CheckMac(string mac)
         {
             try
             {

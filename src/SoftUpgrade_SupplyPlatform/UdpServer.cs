@@ -643,8 +643,6 @@ namespace SoftUpgrade_SupplyPlatform
 
         private int RecvData(ref string version, ref byte id)
         {
-            IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint senderRemote = (EndPoint)sender;
             byte[] recievedBuf = Interlocked.Exchange(ref revQueryBuf, null) ?? new byte[2048];//回复由接收线程收下
             int ret = -1;
             try

@@ -4,7 +4,6 @@ using System.Data;
 using System.Net;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using SoftUpgrade_SupplyPlatform;
 
 namespace supplyPanelParametre
@@ -42,14 +41,14 @@ namespace supplyPanelParametre
             }
             cb_deviceIp.ItemsSource = ipList;
             cb_deviceIp.SelectedIndex = 0;
-            UdpServer.Instance.ChangeEvent += new UdpServer.ChangeEventHandler(ChangeControlState);
+            UdpServer.Instance.ChangeEvent += new UdpServer.ChangeEventHandler(ResetIp.ChangeControlState);
         }
 
         #region 连接处理
 
         private void btn_connect_Click(object sender, RoutedEventArgs e)
         {
-            if (!int.TryParse(tb_localPort.Text, out int port))
+            if (!ResetIp.CheckIsDigit(tb_localPort.Text))
             {
                 MessageBox.Show("输入的信息有误...");
                 return;
@@ -87,31 +86,31 @@ namespace supplyPanelParametre
 
         private void btn_changeMask_Click(object sender, RoutedEventArgs e)
         {
-            Change(IPAddress.TryParse(tb_mask.Text, out IPAddress addr), lab_maskState,
+            Change(ResetIp.CheckIp(tb_mask.Text), lab_maskState,
                 () => UdpServer.Instance.ChangeLocMask(ip_ep, port_ep, tb_mask.Text, lab_maskState));
         }
 
         private void btn_changeMac_Click(object sender, RoutedEventArgs e)
         {
-            Change(tb_mac.Text.Split('.').Length == 6, lab_macState,
+            Change(ResetIp.CheckMac(tb_mac.Text), lab_macState,
                 () => UdpServer.Instance.ChangeLocMAC(ip_ep, port_ep, tb_mac.Text, lab_macState));
         }
 
         private void btn_changeLocPort_Click(object sender, RoutedEventArgs e)
         {
-            Change(int.TryParse(tb_locPort.Text, out int temp), lab_locPortState,
+            Change(ResetIp.CheckIsDigit(tb_locPort.Text), lab_locPortState,
                 () => UdpServer.Instance.ChangeLocPort(ip_ep, port_ep, tb_locPort.Text, lab_locPortState));
         }
 
         private void btn_changeDestPort_Click(object sender, RoutedEventArgs e)
         {
-            Change(int.TryParse(tb_destPort.Text, out int temp), lab_destPortState,
+            Change(ResetIp.CheckIsDigit(tb_destPort.Text), lab_destPortState,
                 () => UdpServer.Instance.ChangeDestPort(ip_ep, port_ep, tb_destPort.Text, lab_destPortState));
         }
 
         private void btn_changeID_Click(object sender, RoutedEventArgs e)
         {
-            Change(int.TryParse(tb_id.Text, out int temp), lab_idState,
+            Change(ResetIp.CheckIsDigit(tb_id.Text), lab_idState,
                 () => UdpServer.Instance.ChangeDestID(ip_ep, port_ep, tb_id.Text, lab_idState));
         }
 
@@ -127,22 +126,6 @@ namespace supplyPanelParametre
             }
             else
                 MessageBox.Show(string.Format("输入的信息有误..."));
-        }
-
-        /// <summary>
-        /// 修改结果：成功（绿）/失败（红）
-        /// </summary>
-        private void ChangeControlState(bool state, object obj)
-        {
-            this.Dispatcher.Invoke(new Action(() =>
-            {
-                Label lab = obj as Label;
-                if (lab != null)
-                {
-                    lab.Content = state ? "成功" : "失败";
-                    lab.Foreground = new SolidColorBrush(state ? Colors.Green : Colors.Red);
-                }
-            }));
         }
 
         #endregion
