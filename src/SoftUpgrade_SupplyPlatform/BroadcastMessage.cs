@@ -127,6 +127,11 @@ namespace SoftUpgrade_SupplyPlatform
             }
             catch (Exception ex)
             {
+                if (!_countdown.IsSet)//绑定失败：放行SendBroadCast，下次搜索重新开启接收线程
+                {
+                    receiveTh = null;
+                    _countdown.Signal();
+                }
                 log.Instance.ExceptionInfoLog("ReceiveDataTh" + ex.ToString());
                 Console.WriteLine(ex.Message);
             }
@@ -157,7 +162,8 @@ namespace SoftUpgrade_SupplyPlatform
                     string version = effDate[17].ToString("00") + effDate[18].ToString("00") + effDate[19].ToString("00") + effDate[20].ToString("00");
                     byte devid = effDate[21];
                     if (AddDeviceEvent != null)
-                        AddDeviceEvent.BeginInvoke(ip, tempPort.ToString(), version.ToString(), devid.ToString(), null, null);
+                        lock (this)//逐个添加设备，同时收到的回复不并发修改设备表
+                            AddDeviceEvent(ip, tempPort.ToString(), version.ToString(), devid.ToString());
                 }
             }
         }

@@ -41,7 +41,7 @@ namespace SoftUpgrade_SupplyPlatform
         private Socket udpSocket;
         private IPEndPoint remoteEP;
         private IPEndPoint localEndPoint = null;
-        int  waitTime=5000;
+        int  waitTime=5;//准备烧写的等待时间（秒）
 
         #region 枚举
         public enum MesType
@@ -313,6 +313,7 @@ namespace SoftUpgrade_SupplyPlatform
                             }
                             else
                             {
+                                bootCount = 0;
                                 if (HintEvent != null)
                                     HintEvent(string.Format("[{0}] {1}接收到下位机已经进入Boot状态...",DateTime.Now.ToString("yyyyMMdd HH:mm:ss fff"), recEP));
                                 //发送Tftp下载准备
@@ -331,6 +332,7 @@ namespace SoftUpgrade_SupplyPlatform
                                     RevPreWritingCount = 0;
                                     continue;
                                 }
+                                RevPreWritingCount = 0;
                                 if (HintEvent != null)
                                     HintEvent(string.Format("[{0}] {1}接收到下位机已经进入准备升级状态...",DateTime.Now.ToString("yyyyMMdd HH:mm:ss fff"), recEP));
 
@@ -407,7 +409,6 @@ namespace SoftUpgrade_SupplyPlatform
         /// <param name="localIp"></param>
         public void ChangeLoclIp(string ipEp, string port_EP, string localIp,object obj)
         {
-            remoteEP = new IPEndPoint(IPAddress.Parse(ipEp), int.Parse(port_EP));
             string[] strArr = localIp.Split('.');
             byte[] changeType=new byte[4];
             changeType[0] = (byte)int.Parse(strArr[0]);
@@ -551,6 +552,7 @@ namespace SoftUpgrade_SupplyPlatform
             Task.Factory.StartNew(() =>
             {
                 revCmd = -1;
+                remoteEP = new IPEndPoint(IPAddress.Parse(ipEp), int.Parse(port_EP));
                 ChangeParam(changeTypeArray, type, retain1, retain2);
 
                 for (int attempts = 0; attempts < 3; attempts++)

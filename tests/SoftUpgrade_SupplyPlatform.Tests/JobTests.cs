@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using SoftUpgrade_SupplyPlatform;
 using Xunit;
 
@@ -57,12 +58,20 @@ namespace SoftUpgrade_SupplyPlatform.Tests
         }
 
         /// <summary>
-        /// 像主窗口的搜索按钮那样搜索，返回找到的设备 "IP 端口 版本 ID"
+        /// 像主窗口的搜索按钮那样搜索，返回找到的设备 "IP 端口 版本 ID"（同时添加设备时另有一项）
         /// </summary>
         private static List<string> Search(int count)
         {
             ConcurrentQueue<string> found = new ConcurrentQueue<string>();
-            BroadcastMessage.AddDeviceEventHandler add = (ip, port, version, id) => found.Enqueue(string.Join(" ", ip, port, version, id));
+            int adding = 0;
+            BroadcastMessage.AddDeviceEventHandler add = (ip, port, version, id) =>
+            {
+                if (Interlocked.Exchange(ref adding, 1) == 1)
+                    found.Enqueue("同时添加");//主窗口的设备表要逐个添加
+                found.Enqueue(string.Join(" ", ip, port, version, id));
+                Thread.Sleep(100);
+                adding = 0;
+            };
             BroadcastMessage.Instance.AddDeviceEvent += add;
             BroadcastMessage.Instance.recvData(8001, Host);
             BroadcastMessage.Instance.SendBroadCast(8002, 9000, Host);
@@ -87,13 +96,18 @@ namespace SoftUpgrade_SupplyPlatform.Tests
         #region 搜索和日志
 
         [Fact]
-        public void Search_finds_every_board_again_after_closeSocket_and_logs_it()
+        public void Search_finds_every_board_one_at_a_time_again_after_closeSocket_or_a_taken_port_and_logs_it()
         {
             string logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "SendRecInfo.log");
             File.Delete(logFile);
+            using (Socket taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ExclusiveAddressUse = true })
+            {
+                taken.Bind(new IPEndPoint(IPAddress.Parse(Host), 8001));
+                Assert.True(Task.Run(() => Search(0)).Wait(5000));//监听端口被占用时搜索不卡住
+            }
             using (new Boards())
             {
-                for (int search = 0; search < 2; search++)
+                for (int search = 0; search < 3; search++)
                 {
                     Assert.Equal(new[] { "127.0.0.2 5000 01020304 1", "127.0.0.3 5000 01020305 2" }, Search(2));
                     CloseSearch();
@@ -155,19 +169,64 @@ namespace SoftUpgrade_SupplyPlatform.Tests
             }
         }
 
+        /// <summary>
+        /// 测试扮演两块慢板卡 127.0.0.4、127.0.0.5：boot 指令 1.5 秒后才回复，127.0.0.4 第一次不回复准备烧写指令，TFTP 回复错误
+        /// </summary>
+        [Fact]
+        public void Upgrade_waits_the_whole_boot_and_prepare_time_for_every_board()
+        {
+            Socket[] sockets = new[] { "127.0.0.4", "127.0.0.5" }.SelectMany(ip => new[] { 5000, 6969 }.Select(port =>
+            {
+                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = 10000 };
+                s.Bind(new IPEndPoint(IPAddress.Parse(ip), port));
+                return s;
+            })).ToArray();
+            byte[] buf = new byte[2048];
+            EndPoint host = new IPEndPoint(IPAddress.Any, 0);
+            Func<Socket, int> receive = s => { s.ReceiveFrom(buf, ref host); return buf[9] + (buf[10] << 8); };
+            try
+            {
+                Assert.True(UdpServer.Instance.Init(Host, "8003"));
+                UdpServer.Instance.SendGoIntoBoot(new List<string> { "127.0.0.4", "127.0.0.5" }, "5000", Path.GetTempFileName(), 6969, 3);
+                for (int board = 0; board < 2; board++)
+                {
+                    Socket cmd = sockets[2 * board], tftp = sockets[2 * board + 1];
+                    Assert.Equal(0x1F01, receive(cmd));
+                    Thread.Sleep(1500);
+                    cmd.SendTo(BoardStub.Program.Packet(0x9F01), host);
+                    Assert.Equal(0x1F02, receive(cmd));
+                    if (board == 0)//不回复准备烧写：等待时间到后重发 boot
+                    {
+                        Assert.Equal(0x1F01, receive(cmd));
+                        cmd.SendTo(BoardStub.Program.Packet(0x9F01), host);
+                        Assert.Equal(0x1F02, receive(cmd));
+                    }
+                    cmd.SendTo(BoardStub.Program.Packet(0x9F02), host);
+                    tftp.ReceiveFrom(buf, ref host);
+                    tftp.SendTo(new byte[] { 0, 5, 0, 0, 0 }, host);
+                }
+            }
+            finally
+            {
+                UdpServer.Instance.Close();
+                foreach (Socket s in sockets)
+                    s.Close();
+            }
+        }
+
         #endregion
 
         #region 设备配置
 
         [Fact]
-        public void Change_board_ip_reports_success_then_failure_where_no_board_answers()
+        public void Change_board_ip_reports_success_then_failure_where_no_board_answers_and_each_change_goes_to_its_board()
         {
             using (new Boards())
             {
                 ConcurrentQueue<Tuple<bool, object>> results = new ConcurrentQueue<Tuple<bool, object>>();
                 UdpServer.ChangeEventHandler change = (state, obj) => results.Enqueue(Tuple.Create(state, obj));
                 UdpServer.Instance.ChangeEvent += change;
-                object label = new object(), label2 = new object();
+                object label = new object(), label2 = new object(), label3 = new object();
                 try
                 {
                     Assert.True(UdpServer.Instance.Init(Host, "8003"));
@@ -179,13 +238,15 @@ namespace SoftUpgrade_SupplyPlatform.Tests
 
                     UdpServer.Instance.ChangeLoclIp("127.0.0.9", "5000", "127.0.0.13", label2);
                     Assert.True(WaitFor(() => results.Count == 2));
+                    UdpServer.Instance.ChangeLocNetway("127.0.0.3", "5000", "127.0.0.1", label3);//发往给定的板卡，不是上次的
+                    Assert.True(WaitFor(() => results.Count == 3));
                 }
                 finally
                 {
                     UdpServer.Instance.Close();
                     UdpServer.Instance.ChangeEvent -= change;
                 }
-                Assert.Equal(new[] { Tuple.Create(true, label), Tuple.Create(false, label2) }, results);
+                Assert.Equal(new[] { Tuple.Create(true, label), Tuple.Create(false, label2), Tuple.Create(true, label3) }, results);
             }
         }
 
