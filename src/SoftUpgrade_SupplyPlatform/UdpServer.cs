@@ -46,17 +46,17 @@ namespace SoftUpgrade_SupplyPlatform
         #region 枚举
         public enum MesType
         {
-            RevInBoot = 40705,    //进入boot状态
-            RevPreWriting = 40706,    //准备烧写数据
-            RevWritingOver = 40707,    //烧写数据完成
-            RevChangeLocalIpOver = 40708,    //修改板卡IP
-            RevChangeDestIpOver = 40709,    //修改板卡上位机IP
-            RevChangeLocalMaskOver = 40710,    //修改板卡子网掩码
-            RevChangeLocalNetwayOver = 40711,    //修改板卡网关
-            RevChangeLocalMacOver = 40712,    //修改板卡MAC
-            RevChangeLocalPortOver = 40713,    //修改板卡目的端口号
-            RevChangeDestPortOver = 40714,    //修改板卡上位机端口号
-            RevChangeDestIDOver = 40715,    //修改板卡上位机ID
+            RevInBoot = 0x9F01,    //进入boot状态
+            RevPreWriting = 0x9F02,    //准备烧写数据
+            RevWritingOver = 0x9F03,    //烧写数据完成
+            RevChangeLocalIpOver = 0x9F04,    //修改板卡IP
+            RevChangeDestIpOver = 0x9F05,    //修改板卡上位机IP
+            RevChangeLocalMaskOver = 0x9F06,    //修改板卡子网掩码
+            RevChangeLocalNetwayOver = 0x9F07,    //修改板卡网关
+            RevChangeLocalMacOver = 0x9F08,    //修改板卡MAC
+            RevChangeLocalPortOver = 0x9F09,    //修改板卡目的端口号
+            RevChangeDestPortOver = 0x9F0A,    //修改板卡上位机端口号
+            RevChangeDestIDOver = 0x9F0B,    //修改板卡上位机ID
         }
         #endregion
 
@@ -135,7 +135,7 @@ namespace SoftUpgrade_SupplyPlatform
         private void RecvCmdDataTh()
         {
             IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-            EndPoint senderRemote = (EndPoint)sender;
+            EndPoint senderRemote = sender;
             byte[] recievedBuf = new byte[2048];
             while (IsOpenRecvCmdDataTh)
             {
@@ -186,14 +186,12 @@ namespace SoftUpgrade_SupplyPlatform
         private void SendPrepareUpload()
         {
             byte[] recievedBuf = new byte[2048];
-            int dataLen = recievedBuf[6] + (recievedBuf[7] << 8);
-            uint index = recievedBuf[2] + ((uint)recievedBuf[3] << 8) + ((uint)recievedBuf[4] << 16) + ((uint)recievedBuf[5] << 24);
             byte[] indexArr = new byte[4];
-            Array.Copy(recievedBuf.ToArray(), 2, indexArr, 0, 4);
+            Array.Copy(recievedBuf, 2, indexArr, 0, 4);
             uint recIndex = BitConverter.ToUInt32(indexArr, 0);
             TftpBootInit bootstruct = new TftpBootInit();
             bootstruct.Header = 0xAAAA;
-            bootstruct.Length = (ushort)11;
+            bootstruct.Length = 11;
             bootstruct.Index = recIndex;
             bootstruct.Type = 0x1F02;
             bootstruct.Check = XORHelper.XOR(BitConverter.GetBytes(bootstruct.Type));
@@ -274,14 +272,12 @@ namespace SoftUpgrade_SupplyPlatform
             {
                 loadFilePath = loadPath;
                 byte[] recievedBuf = new byte[2048];
-                int dataLen = recievedBuf[6] + (recievedBuf[7] << 8);
-                uint index = recievedBuf[2] + ((uint)recievedBuf[3] << 8) + ((uint)recievedBuf[4] << 16) + ((uint)recievedBuf[5] << 24);
                 byte[] indexArr = new byte[4];
-                Array.Copy(recievedBuf.ToArray(), 2, indexArr, 0, 4);
+                Array.Copy(recievedBuf, 2, indexArr, 0, 4);
                 uint recIndex = BitConverter.ToUInt32(indexArr, 0);
                 TftpBootInit bootstruct = new TftpBootInit();
                 bootstruct.Header = 0xAAAA;
-                bootstruct.Length = (ushort)11;
+                bootstruct.Length = 11;
                 bootstruct.Index = recIndex;
                 bootstruct.Type = 0x1F01;
                 bootstruct.Check = XORHelper.XOR(BitConverter.GetBytes(bootstruct.Type));
@@ -583,10 +579,8 @@ namespace SoftUpgrade_SupplyPlatform
         private void ChangeParam(byte[] changeTypeArray, UInt16 type, byte retain1, byte retain2)
         {
             byte[] recievedBuf = new byte[2048];
-            int dataLen = recievedBuf[6] + (recievedBuf[7] << 8);
-            uint index = recievedBuf[2] + ((uint)recievedBuf[3] << 8) + ((uint)recievedBuf[4] << 16) + ((uint)recievedBuf[5] << 24);
             byte[] indexArr = new byte[4];
-            Array.Copy(recievedBuf.ToArray(), 2, indexArr, 0, 4);
+            Array.Copy(recievedBuf, 2, indexArr, 0, 4);
             uint recIndex = BitConverter.ToUInt32(indexArr, 0);
             ChangeIpInit ipStruct = new ChangeIpInit();
             ipStruct.Header = 0xAAAA;       //包头
@@ -621,9 +615,9 @@ namespace SoftUpgrade_SupplyPlatform
                 datas[0] = 0xAA;
                 datas[1] = 0xAA;
                 datas[6] = 11;
-                datas[8] = 45;
+                datas[8] = 0x2D;
                 datas[9] = 0x02;
-                datas[10] = 47;
+                datas[10] = 0x2F;
                 Send(datas);
 
                 for (int attempts = 0; attempts < 3; attempts++)
@@ -635,7 +629,7 @@ namespace SoftUpgrade_SupplyPlatform
                     if (version != "" && id != 0)
                     {
                         if (GetDataEvent != null)
-                            GetDataEvent(version.ToString(), id.ToString());
+                            GetDataEvent(version, id.ToString());
                         return;
                     }
                 }
@@ -718,9 +712,7 @@ namespace SoftUpgrade_SupplyPlatform
             settings.ResponseTimeout = TimeSpan.FromSeconds(2);
             settings.Retries = 5;
             settings.Ttl = -1;
-            string filename_load=loadFilePath;
-            string filename_upload = fileName;
-            TFTPClient.Upload(remote, filename_load, filename_upload, settings);
+            TFTPClient.Upload(remote, loadFilePath, fileName, settings);
 
         }
 
