@@ -36,7 +36,6 @@ namespace SoftUpgrade_SupplyPlatform
 
         static BroadcastMessage()
         {
-            instance = null;
             instance = new BroadcastMessage();
         }
 
@@ -100,11 +99,11 @@ namespace SoftUpgrade_SupplyPlatform
             {
                 sockRev = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 sockRev.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Parse(tempLocalIp), receivePORT);
-                EndPoint Remote = remoteIpEndPoint;
-                sockRev.Bind(remoteIpEndPoint);
-                log.Instance.SendRecInfoLog("开启接收线程！接收绑定的端口：" + remoteIpEndPoint.ToString());
-                Console.WriteLine("开启接收线程！接收绑定的端口：" + remoteIpEndPoint.ToString());
+                IPEndPoint localIpEndPoint = new IPEndPoint(IPAddress.Parse(tempLocalIp), receivePORT);
+                EndPoint Remote = localIpEndPoint;
+                sockRev.Bind(localIpEndPoint);
+                log.Instance.SendRecInfoLog("开启接收线程！接收绑定的端口：" + localIpEndPoint.ToString());
+                Console.WriteLine("开启接收线程！接收绑定的端口：" + localIpEndPoint.ToString());
                 _countdown.Signal();
                 recvState = true;
                 while (recvState)
@@ -113,12 +112,12 @@ namespace SoftUpgrade_SupplyPlatform
                     nRecvLen = sockRev.ReceiveFrom(recvDate, ref Remote);
                     if (nRecvLen > 0)
                     {
-                        var effDate = recvDate.Skip(0).Take(nRecvLen).ToArray();
+                        var effDate = recvDate.Take(nRecvLen).ToArray();
                         int recvLen = nRecvLen;
                         //异步处理数据
                         Task.Factory.StartNew(() =>
                         {
-                            AyansisData(effDate, recvLen);
+                            AnalysisData(effDate, recvLen);
                         }
                         );
                     }
@@ -143,7 +142,7 @@ namespace SoftUpgrade_SupplyPlatform
         }
 
         public int nRecvLen;
-        private void AyansisData(byte[] effDate, int m_nRecvLen)
+        private void AnalysisData(byte[] effDate, int m_nRecvLen)
         {
             log.Instance.SendRecInfoLog(string.Format("RecvLen is {0}-{1}", nRecvLen.ToString(), Byte16ToString(effDate)));
             Console.WriteLine(string.Format("{0}-{1}", times.ToString(), Byte16ToString(effDate)));
@@ -163,7 +162,7 @@ namespace SoftUpgrade_SupplyPlatform
                     byte devid = effDate[21];
                     if (AddDeviceEvent != null)
                         lock (this)//逐个添加设备，同时收到的回复不并发修改设备表
-                            AddDeviceEvent(ip, tempPort.ToString(), version.ToString(), devid.ToString());
+                            AddDeviceEvent(ip, tempPort.ToString(), version, devid.ToString());
                 }
             }
         }

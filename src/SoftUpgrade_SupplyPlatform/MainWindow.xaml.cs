@@ -40,7 +40,7 @@ namespace SoftUpgrade_SupplyPlatform
                 this.listBoxNetwork.ItemsSource = networkNames;
                 for(int i=0;i< networkNames.Count;i++)//筛选出本地连接
                 {
-                    if (networkNames[i].ToString().Contains("本地连接"))
+                    if (networkNames[i].Contains("本地连接"))
                     {
                         this.listBoxNetwork.SelectedIndex = i;
                     }
