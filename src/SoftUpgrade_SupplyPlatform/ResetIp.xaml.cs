@@ -90,7 +90,7 @@ namespace SoftUpgrade_SupplyPlatform
             if (CheckIp(tb_localip.Text))
             {
                 lab_locIpState.Content = changingState;
-                UdpServer.Instance.ChangeLoclIp(ip_ep, port_ep, tb_localip.Text, lab_locIpState);
+                UdpServer.Instance.ChangeLocIp(ip_ep, port_ep, tb_localip.Text, lab_locIpState);
             }
             else
                 MessageBox.Show(string.Format("输入的信息有误..."));

@@ -403,7 +403,7 @@ namespace SoftUpgrade_SupplyPlatform
         /// <param name="ipEp"></param>
         /// <param name="port_EP"></param>
         /// <param name="localIp"></param>
-        public void ChangeLoclIp(string ipEp, string port_EP, string localIp,object obj)
+        public void ChangeLocIp(string ipEp, string port_EP, string localIp,object obj)
         {
             string[] strArr = localIp.Split('.');
             byte[] changeType=new byte[4];

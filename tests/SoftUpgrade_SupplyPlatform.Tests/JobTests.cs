@@ -231,12 +231,12 @@ namespace SoftUpgrade_SupplyPlatform.Tests
                 {
                     Assert.True(UdpServer.Instance.Init(Host, "8003"));
                     UdpServer.Instance.SetRemoteEP("127.0.0.2", "5000");
-                    UdpServer.Instance.ChangeLoclIp("127.0.0.2", "5000", "127.0.0.12", label);
+                    UdpServer.Instance.ChangeLocIp("127.0.0.2", "5000", "127.0.0.12", label);
                     Assert.True(WaitFor(() => results.Count == 1));
                     Assert.Contains("127.0.0.12 5000 01020304 1", Search(2));
                     CloseSearch();
 
-                    UdpServer.Instance.ChangeLoclIp("127.0.0.9", "5000", "127.0.0.13", label2);
+                    UdpServer.Instance.ChangeLocIp("127.0.0.9", "5000", "127.0.0.13", label2);
                     Assert.True(WaitFor(() => results.Count == 2));
                     UdpServer.Instance.ChangeLocNetway("127.0.0.3", "5000", "127.0.0.1", label3);//发往给定的板卡，不是上次的
                     Assert.True(WaitFor(() => results.Count == 3));
